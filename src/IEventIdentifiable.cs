@@ -1,0 +1,6 @@
+namespace dalrimex.MyDalrimex.Persistence;
+
+public interface IEventIdentifiable
+{
+    public int EventId { get; set; }
+}

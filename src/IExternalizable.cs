@@ -1,0 +1,6 @@
+namespace dalrimex.MyDalrimex.Persistence;
+
+public interface IExternalizable
+{
+    public string? ExternalReference { get; set; }
+}

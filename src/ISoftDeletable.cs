@@ -1,0 +1,6 @@
+namespace dalrimex.MyDalrimex.Persistence;
+
+public interface ISoftDeletable
+{
+    public DateTime? DeletedUTC { get; set; }
+}
