@@ -14,9 +14,7 @@ namespace dalrimex.MyDalrimex.Persistence
 
         public static int GetNumberIterationsToGetEntities(int totalNumberEntities, int numberMax)
         {
-            // Always adds one. An exact multiple (4000 gives 3) or zero (gives 1) yields one
-            // extra, empty chunk, which still runs a query.
-            return (totalNumberEntities / numberMax) + 1;
+            return (totalNumberEntities + numberMax - 1) / numberMax;
         }
     }
 }
