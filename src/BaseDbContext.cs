@@ -34,10 +34,9 @@ namespace dalrimex.MyDalrimex.Persistence
 
             var result = await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
 
-            // Not awaited, so the returned count does not wait for handlers, and handler
-            // exceptions never reach the caller. Publishing continues to use this context after
-            // the method returns.
-            _ = PublishEventsAsync(cancellationToken);
+            // Awaited, so handlers are done with this context and their exceptions reach the
+            // caller before the count is returned.
+            await PublishEventsAsync(cancellationToken);
 
             return result;
         }
@@ -49,9 +48,8 @@ namespace dalrimex.MyDalrimex.Persistence
 
             var result = base.SaveChanges(acceptAllChangesOnSuccess);
 
-            // Runs on a thread-pool thread while the caller may already be using the context
-            // again.
-            Task.Run(() => PublishEventsAsync());
+            // Waited for on the caller's thread, so the caller never shares the context with it.
+            PublishEventsAsync().GetAwaiter().GetResult();
 
             return result;
         }

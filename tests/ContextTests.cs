@@ -51,6 +51,8 @@ public class ContextTests : DatabaseTest
     {
         var published = new Item();
         published.Events.Add(new ItemSaved("published " + Guid.NewGuid()));
+        var publishedSynchronously = new Item();
+        publishedSynchronously.Events.Add(new ItemSaved("synchronous " + Guid.NewGuid()));
         var queued = new Item();
         queued.Events.Add(new ItemSaved("queued " + Guid.NewGuid()));
 
@@ -58,6 +60,10 @@ public class ContextTests : DatabaseTest
         {
             context.Items.Add(published);
             await context.SaveChangesAsync();
+            Assert.Contains(ItemSavedHandler.Received, name => name.StartsWith("published "));
+            context.Items.Add(publishedSynchronously);
+            context.SaveChanges();
+            Assert.Contains(ItemSavedHandler.Received, name => name.StartsWith("synchronous "));
         }
         using (var context = new TestDbContext(Options))
         {
@@ -67,7 +73,6 @@ public class ContextTests : DatabaseTest
 
         Assert.Empty(published.Events);
         Assert.Single(queued.Events);
-        Assert.Contains(ItemSavedHandler.Received, name => name.StartsWith("published "));
         Assert.DoesNotContain(ItemSavedHandler.Received, name => name.StartsWith("queued "));
     }
 }

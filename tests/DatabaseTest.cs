@@ -39,11 +39,11 @@ public class ItemSavedHandler : INotificationHandler<ItemSaved>
 {
     public static readonly ConcurrentBag<string> Received = new();
 
-    public Task Handle(ItemSaved notification, CancellationToken cancellationToken)
+    public async Task Handle(ItemSaved notification, CancellationToken cancellationToken)
     {
-        Received.Add(notification.Name);
+        await Task.Delay(100, cancellationToken);
 
-        return Task.CompletedTask;
+        Received.Add(notification.Name);
     }
 }
 
