@@ -150,72 +150,56 @@ namespace dalrimex.MyDalrimex.Persistence
         {
             await InsertOrUpdateAsync(entity, ignoreProperties);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         public async Task<int> InsertOrUpdateRangeAndSaveAsync(IEnumerable<T> entities, List<string> ignoreProperties = null, CancellationToken cancellationToken = default)
         {
             await InsertOrUpdateRangeAsync(entities, ignoreProperties);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         public async Task<int> RemoveAndSaveAsync(CancellationToken cancellationToken = default, params object[] key)
         {
             await RemoveAsync(key);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         public async Task<int> RemoveAndSaveAsync(T entity, CancellationToken cancellationToken = default)
         {
             await RemoveAsync(entity);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         public async Task<int> RemoveRangeAndSaveAsync(IEnumerable<T> entities, CancellationToken cancellationToken = default)
         {
             await RemoveRangeAsync(entities);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         public async Task<int> RemoveForceAndSaveAsync(CancellationToken cancellationToken = default, params object[] key)
         {
             await RemoveForceAsync(key);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         public async Task<int> RemoveForceAndSaveAsync(T entity, CancellationToken cancellationToken = default)
         {
             RemoveForce(entity);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         public async Task<int> RemoveRangeForceAndSaveAsync(IEnumerable<T> entities, CancellationToken cancellationToken = default)
         {
             RemoveRangeForce(entities);
 
-            var result = await SaveChangesAsync(cancellationToken);
-
-            return result;
+            return await SaveChangesAsync(cancellationToken);
         }
 
         /// <summary>
