@@ -16,12 +16,11 @@ namespace dalrimex.MyDalrimex.Persistence.Helpers
             {
                 return func.Invoke();
             }
-            catch (DbUpdateException ex) when (ex.InnerException is PostgresException) 
+            catch (DbUpdateException ex) when (ex.InnerException is PostgresException postgresException)
             {
-                var postgresException = ex.InnerException as PostgresException;
                 // Detail can be null for some errors, so the inner exception's message is used
                 // instead.
-                throw new ArgumentException(postgresException?.Detail ?? ex.InnerException?.Message);
+                throw new ArgumentException(postgresException.Detail ?? postgresException.Message);
             }
         }
 
@@ -31,10 +30,9 @@ namespace dalrimex.MyDalrimex.Persistence.Helpers
             {
                 return await func.Invoke();
             }
-            catch (DbUpdateException ex) when (ex.InnerException is PostgresException)
+            catch (DbUpdateException ex) when (ex.InnerException is PostgresException postgresException)
             {
-                var postgresException = ex.InnerException as PostgresException;
-                throw new ArgumentException(postgresException?.Detail ?? ex.InnerException?.Message);
+                throw new ArgumentException(postgresException.Detail ?? postgresException.Message);
             }
         }
     }
