@@ -1,7 +1,6 @@
 using Dalrimex.EntityFrameworkCore.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
-using System.Linq.Expressions;
 
 namespace dalrimex.MyDalrimex.Persistence
 {

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using System.Linq.Expressions;
 
 namespace dalrimex.MyDalrimex.Persistence.Extensions;
 
